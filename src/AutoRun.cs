@@ -121,6 +121,52 @@ namespace Qualeza.RevitAddin
             File.WriteAllText(Path.Combine(_outDir, "xong.txt"), DateTime.Now.ToString("s"));
         }
 
+        /// <summary>
+        /// Dựng mô hình từ gói: dự án mới từ template metric, nhập gói, ghi số lượng và lỗi, danh mục
+        /// template, ảnh vật liệu, bốn view 3D góc, kiểm tra cửa đục tường, rồi lưu ra savePath.
+        /// </summary>
+        static void Run(UIApplication uiapp, List<string> log, string savePath)
+        {
+            Document doc = uiapp.Application.NewProjectDocument(MetricTemplate(uiapp.Application));
+            Inventory(doc, log);
+
+            RevitPackage p = System.Text.Json.JsonSerializer.Deserialize<RevitPackage>(File.ReadAllText(_package))
+                             ?? throw new InvalidOperationException("Không đọc được file .vnrevit");
+            var builder = new RevitBuilder(doc) { PackagePath = _package };
+            RevitImportSummary s = builder.BuildOrUpdate(p);
+            log.Add("== ĐÃ DỰNG ==");
+            log.Add($"Tường {s.Walls}/{p.Walls.Count} · Cửa {s.Openings}/{p.Openings.Count} · Sàn {s.Floors}/{p.Floors.Count} · Mái {s.Roofs}/{p.Roofs.Count}");
+            log.Add($"Cột {s.Columns}/{p.Columns.Count} · Dầm {s.Beams}/{p.Beams.Count} · Cầu thang {s.Stairs}/{p.Stairs.Count} · Phòng {s.Rooms}/{p.Rooms.Count}");
+            log.Add($"View {s.Views}/{p.Views.Count} · Sheet {s.Sheets}/{p.Sheets.Count}");
+            log.AddRange(builder.Log);
+
+            // Ảnh vật liệu được chép ra thư mục xuất, tên file theo tên vật liệu.
+            log.Add("== ẢNH VẬT LIỆU ==");
+            string textures = Path.Combine(Path.GetDirectoryName(_package), Path.GetFileNameWithoutExtension(_package) + "-textures");
+            foreach (string line in MaterialImages(doc))
+            {
+                log.Add(line);
+                int arrow = line.LastIndexOf(" → ", StringComparison.Ordinal);
+                string file = Path.Combine(textures, line.Substring(arrow + 3));
+                if (File.Exists(file))
+                {
+                    File.Copy(file, Path.Combine(_outDir, Safe(line.Substring(0, arrow)) + Path.GetExtension(file)), true);
+                }
+            }
+
+            BoundingBoxXYZ model = ModelBox(doc, builder.Imported);
+            View3D sw = Make3dView(doc, "QUALEZA 3D Tây Nam", new XYZ(1, 1, -1), model, null);
+            Make3dView(doc, "QUALEZA 3D Đông Nam", new XYZ(-1, 1, -1), model, null);
+            Make3dView(doc, "QUALEZA 3D Đông Bắc", new XYZ(-1, -1, -1), model, null);
+            Make3dView(doc, "QUALEZA 3D Tây Bắc", new XYZ(1, -1, -1), model, null);
+
+            log.Add("== KIỂM TRA CỬA ĐỤC TƯỜNG ==");
+            log.AddRange(CheckOpeningCuts(doc, sw, builder.Imported));
+
+            doc.SaveAs(savePath, new SaveAsOptions { OverwriteExistingFile = true });
+            log.Add("Đã lưu " + savePath);
+        }
+
         // Hộp bao của các element model (bỏ Level, Grid, View, ElementType và element không thuộc
         // nhóm Model); nếu không có element nào thì trả hộp 0..10.
         static BoundingBoxXYZ ModelBox(Document doc, IEnumerable<ElementId> ids)

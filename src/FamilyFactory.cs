@@ -981,9 +981,9 @@ internal sealed class FamilyFactory
                     var opts = new TextNoteOptions(typeId)
                     {
                         HorizontalAlignment = note.HAlign switch
-                        { 1 => HorizontalTextAlignment.Right, 2 => HorizontalTextAlignment.Center, _ => HorizontalTextAlignment.Left },
+                        { 1 => HorizontalTextAlignment.Center, 2 => HorizontalTextAlignment.Right, _ => HorizontalTextAlignment.Left },
                         VerticalAlignment = note.VAlign switch
-                        { 2 => VerticalTextAlignment.Middle, 3 => VerticalTextAlignment.Bottom, _ => VerticalTextAlignment.Top },
+                        { 1 => VerticalTextAlignment.Middle, 2 => VerticalTextAlignment.Bottom, _ => VerticalTextAlignment.Top },
                         Rotation = note.RotationDeg * Math.PI / 180.0,
                     };
                     TextNote.Create(fam, view.Id, P(note.OriginMm), note.Text, opts);

@@ -1795,7 +1795,7 @@ namespace Qualeza.RevitAddin
             {
                 if (string.IsNullOrWhiteSpace(t.Text)) continue;
                 // Text size and font come from TextType; HAlign 1 and 2 mean centre and right,
-                // VAlign 2 and 3 mean bottom and top, and any other value falls back to left and
+                // VAlign 0 and 2 mean top and bottom, and any other value falls back to left and
                 // middle. Rotation is given in degrees.
                 var opt = new TextNoteOptions(TextType(t.Font, t.PaperHeightMm))
                 {
@@ -1807,8 +1807,8 @@ namespace Qualeza.RevitAddin
                     },
                     VerticalAlignment = t.VAlign switch
                     {
+                        0 => VerticalTextAlignment.Top,
                         2 => VerticalTextAlignment.Bottom,
-                        3 => VerticalTextAlignment.Top,
                         _ => VerticalTextAlignment.Middle,
                     },
                     Rotation = t.RotationDeg * Math.PI / 180,
@@ -2243,6 +2243,55 @@ namespace Qualeza.RevitAddin
                 }
             }
             return best?.Ref;
+        }
+
+        /// <summary>
+        /// Các đích bám dim của một view, tính một lần rồi giữ trong _dimTargets: mặt phẳng của cấu
+        /// kiện model mà view thấy (pháp tuyến, một điểm, trục nằm trong mặt và trong mặt phẳng view,
+        /// khoảng mặt dọc trục) và các trục lưới.
+        /// </summary>
+        private List<DimTarget> DimTargets(View view)
+        {
+            if (_dimTargets.TryGetValue(view.Id, out var cached)) return cached;
+            var list = new List<DimTarget>();
+            var opts = new Options { ComputeReferences = true, View = view };
+            foreach (var el in new FilteredElementCollector(_doc, view.Id).WhereElementIsNotElementType())
+            {
+                if (el is Grid grid)
+                {
+                    if (!(grid.Curve is Line gl)) continue;
+                    var d = gl.Direction.Normalize();
+                    var n = d.CrossProduct(XYZ.BasisZ);
+                    if (n.GetLength() < 1e-9) continue;
+                    list.Add(new DimTarget(new Reference(grid), n.Normalize(), gl.GetEndPoint(0), d, 0, gl.Length, true));
+                    continue;
+                }
+                if (el is View || el.ViewSpecific || el.Category?.CategoryType != CategoryType.Model) continue;
+                var geo = el.get_Geometry(opts);
+                if (geo == null) continue;
+                foreach (var solid in Solids(geo))
+                    foreach (Face f in solid.Faces)
+                    {
+                        if (!(f is PlanarFace pf) || pf.Reference == null) continue;
+                        // Trục dọc mặt nằm trong mặt phẳng view; mặt song song với view thì bỏ.
+                        var along = pf.FaceNormal.CrossProduct(view.ViewDirection);
+                        if (along.GetLength() < 1e-9) continue;
+                        along = along.Normalize();
+                        double min = double.MaxValue, max = double.MinValue;
+                        foreach (var loop in pf.GetEdgesAsCurveLoops())
+                            foreach (var c in loop)
+                                foreach (var q in new[] { c.GetEndPoint(0), c.GetEndPoint(1) })
+                                {
+                                    var a = (q - pf.Origin).DotProduct(along);
+                                    min = Math.Min(min, a);
+                                    max = Math.Max(max, a);
+                                }
+                        if (min > max) continue;
+                        list.Add(new DimTarget(pf.Reference, pf.FaceNormal, pf.Origin, along, min, max, false));
+                    }
+            }
+            _dimTargets[view.Id] = list;
+            return list;
         }
 
         private static IEnumerable<Solid> Solids(GeometryElement geo)

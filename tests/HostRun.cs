@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Qualeza.RevitAddin.Tests
+{
+    /// <summary>Starts the add-in the way Revit does (manifest, OnStartup, idle events) on a copy of a package.</summary>
+    internal static class HostRun
+    {
+        internal static string Sample(string name = "nha-mau.vnrevit")
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "qualeza-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", "nha-mau.vnrevit"), path);
+            return path;
+        }
+
+        internal static List<(string Title, string Text)> Start(string variable, string value, string outVariable = null, string outValue = null)
+        {
+            Environment.SetEnvironmentVariable(variable, value);
+            if (outVariable != null) Environment.SetEnvironmentVariable(outVariable, outValue);
+            try { return RevitHost.Host.Start(AppContext.BaseDirectory, TextWriter.Null); }
+            finally
+            {
+                Environment.SetEnvironmentVariable(variable, null);
+                if (outVariable != null) Environment.SetEnvironmentVariable(outVariable, null);
+            }
+        }
+
+        internal static Document Open(string rvt) => new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(rvt);
+
+        internal static List<T> All<T>(Document doc) where T : Element =>
+            new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().ToList();
+
+        internal static void Edit(string package, Action<System.Text.Json.Nodes.JsonObject> change)
+        {
+            var root = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(package)).AsObject();
+            change(root);
+            File.WriteAllText(package, root.ToJsonString());
+        }
+    }
+}
