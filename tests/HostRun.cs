@@ -17,7 +17,14 @@ namespace Qualeza.RevitAddin.Tests
             var dir = Path.Combine(Path.GetTempPath(), "qualeza-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, name);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "Samples", "nha-mau.vnrevit"), path);
+            var samples = Path.Combine(AppContext.BaseDirectory, "Samples");
+            File.Copy(Path.Combine(samples, name), path);
+            var textures = Path.Combine(samples, Path.GetFileNameWithoutExtension(name) + "-textures");
+            if (Directory.Exists(textures))
+            {
+                Directory.CreateDirectory(path.Replace(".vnrevit", "-textures"));
+                foreach (var f in Directory.GetFiles(textures)) File.Copy(f, Path.Combine(path.Replace(".vnrevit", "-textures"), Path.GetFileName(f)));
+            }
             return path;
         }
 
