@@ -48,7 +48,17 @@ namespace Autodesk.Revit.DB.Architecture
         {
             var segs = doc.Elements.OfType<Wall>().Where(w => w.LevelIdValue == levelId && w.LocationData is LocationCurve)
                 .SelectMany(w => { var p = ((LocationCurve)w.LocationData).Curve.Tessellate(); return p.Zip(p.Skip(1), (a, b) => (a, b)); }).ToList();
-            // nodes welded to 1 mm; each edge both ways; walk faces turning most to the left
+            // a wall ending on another one (a T junction) splits it there
+            var ends = segs.SelectMany(x => new[] { x.a, x.b }).ToList();
+            segs = segs.SelectMany(x =>
+            {
+                var d = x.b - x.a; var len = d.GetLength();
+                var cuts = ends.Select(p => (p - x.a).DotProduct(d) / len).Where(t => t > 1 / 304.8 && t < len - 1 / 304.8)
+                    .Where(t => ends.Any(p => p.DistanceTo(x.a + d * (t / len)) < 1 / 304.8)).Distinct().OrderBy(t => t)
+                    .Select(t => x.a + d * (t / len)).Prepend(x.a).Append(x.b).ToList();
+                return cuts.Zip(cuts.Skip(1), (a, b) => (a, b));
+            }).ToList();
+            // nodes welded to 1 mm; each edge both ways; walk faces taking the first edge counter-clockwise from the way back
             var nodes = new List<UV>();
             int Node(XYZ p)
             {
@@ -75,7 +85,7 @@ namespace Autodesk.Revit.DB.Architecture
                 var pts = loop.Select(i => nodes[i]).ToList();
                 double area = 0;
                 for (int i = 0; i < pts.Count; i++) area += pts[i].U * pts[(i + 1) % pts.Count].V - pts[(i + 1) % pts.Count].U * pts[i].V;
-                area /= 2;
+                area /= -2; // the walk keeps each face on its right: bounded faces run clockwise
                 if (area > 1e-9 && Inside(pts, at) && (best == 0 || area < best)) best = area;
             }
             return best;
@@ -103,7 +113,7 @@ namespace Autodesk.Revit.DB.Architecture
 
     public partial class StairsType : ElementType
     {
-        internal double MaxRiser = 180 / 304.8, MinTread = 250 / 304.8, Tread = 280 / 304.8;
+        internal double MaxRiser = 180 / 304.8, MinTread = 250 / 304.8;
         public double MaxRiserHeight { get => MaxRiser; set { Doc.RequireTransaction(); MaxRiser = value; } }
         public double MinTreadDepth { get => MinTread; set { Doc.RequireTransaction(); MinTread = value; } }
         public double MinRunWidth => 1000 / 304.8;
@@ -144,13 +154,13 @@ namespace Autodesk.Revit.DB.Architecture
         public int ActualRisersNumber => Risers;
         internal override bool DependsOn(long id) => base.DependsOn(id) || StairsIdValue == id;
 
-        /// <summary>A straight run along the path: one riser per tread depth of its length and one more, as far as the stairs' risers go.</summary>
+        /// <summary>A straight run along the path: one riser per minimum tread depth of its length and one more, as far as the stairs' risers go.</summary>
         public static StairsRun CreateStraightRun(Document document, ElementId stairsId, Line locationPath, StairsRunJustification justification)
         {
             document.RequireTransaction();
             if (!(document.GetElement(stairsId) is Stairs stairs) || !stairs.InEditScope)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stairs are not in an edit scope.");
-            var tread = stairs.Type?.Tread ?? 280 / 304.8;
+            var tread = stairs.Type?.MinTreadDepth ?? 250 / 304.8;
             var left = stairs.DesiredRisersNumber - stairs.ActualRisersNumber;
             var risers = Math.Min(left, (int)Math.Floor(locationPath.Length / tread + 1e-9) + 1);
             if (risers < 1) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The stairs have no risers left for another run.");
@@ -170,33 +180,44 @@ namespace Autodesk.Revit.DB.Architecture
         internal bool InEditScope;
     }
 
-    /// <summary>Creates or edits stairs in a transaction of its own, committed with the scope.</summary>
+    /// <summary>
+    /// Creates or edits stairs: the stairs are made in a transaction of their own, the runs in the
+    /// caller's transactions inside the scope, and the check runs in a last transaction at Commit;
+    /// a scope that ends uncommitted puts the document back as it was at Start.
+    /// </summary>
     public partial class StairsEditScope : IDisposable
     {
         private readonly Document _doc; private readonly string _name;
-        private Transaction _t; private Stairs _stairs;
+        private System.Text.Json.Nodes.JsonNode _before; private Stairs _stairs;
         public StairsEditScope(Document document, string transactionName) { _doc = document; _name = transactionName; }
-        public bool IsActive => _t != null && _t.GetStatus() == TransactionStatus.Started;
+        public bool IsActive => _before != null;
 
         public ElementId Start(ElementId baseLevelId, ElementId topLevelId)
         {
+            if (IsActive) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The scope has already been started.");
             if (!(_doc.GetElement(baseLevelId) is Level b) || !(_doc.GetElement(topLevelId) is Level t) || t.Elevation <= b.Elevation)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The top level must be above the base level.");
-            _t = new Transaction(_doc, _name);
-            _t.Start();
-            var type = _doc.GetDefaultElementTypeId(ElementTypeGroup.StairsType);
-            _stairs = _doc.AddElement(new Stairs { BaseLevelId = b.IdValue, TopLevelId = t.IdValue, LevelIdValue = b.IdValue, TypeIdValue = type.Value, InEditScope = true }, BuiltInCategory.OST_Stairs);
-            _t.Commit();
-            _t.Start();
+            var before = _doc.Snapshot();
+            using (var tr = new Transaction(_doc, _name))
+            {
+                tr.Start();
+                var type = _doc.GetDefaultElementTypeId(ElementTypeGroup.StairsType);
+                _stairs = _doc.AddElement(new Stairs { BaseLevelId = b.IdValue, TopLevelId = t.IdValue, LevelIdValue = b.IdValue, TypeIdValue = type.Value, InEditScope = true }, BuiltInCategory.OST_Stairs);
+                tr.Commit();
+            }
+            _before = before;
             return _stairs.Id;
         }
 
-        /// <summary>Stairs whose risers are too high for their type, or that reach no higher than their runs, are an error: deleted at commit.</summary>
+        /// <summary>Stairs whose risers are too high for their type, or that have no run, are an error; fewer risers than desired a warning.</summary>
         public TransactionStatus Commit(IFailuresPreprocessor failuresPreprocessor)
         {
-            var opt = _t.GetFailureHandlingOptions();
+            if (!IsActive) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The scope has not been started.");
+            using var tr = new Transaction(_doc, _name);
+            var opt = tr.GetFailureHandlingOptions();
             opt.SetFailuresPreprocessor(failuresPreprocessor);
-            _t.SetFailureHandlingOptions(opt);
+            tr.SetFailureHandlingOptions(opt);
+            tr.Start();
             if (_stairs.IsValidObject)
             {
                 _stairs.InEditScope = false;
@@ -207,11 +228,18 @@ namespace Autodesk.Revit.DB.Architecture
                 else if (_stairs.ActualRisersNumber < _stairs.DesiredRisersNumber)
                     _doc.PostFailure(new FailureMessage(FailureSeverity.Warning, "Actual number of risers is less than desired number of risers.", new[] { _stairs.Id }));
             }
-            return _t.Commit();
+            var status = tr.Commit();
+            if (status == TransactionStatus.Committed) _before = null;
+            return status;
         }
 
-        public void Cancel() { if (IsActive) _t.RollBack(); }
-        public void Dispose() { if (IsActive) _t.RollBack(); _t?.Dispose(); }
+        public void Cancel()
+        {
+            if (!IsActive) return;
+            _doc.Restore(_before);
+            _before = null;
+        }
+        public void Dispose() => Cancel();
     }
 
     public partial class RailingType : ElementType { }
