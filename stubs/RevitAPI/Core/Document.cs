@@ -103,7 +103,7 @@ namespace Autodesk.Revit.DB
             return all;
         }
 
-        public void Regenerate() => RequireTransaction();
+        public void Regenerate() { RequireTransaction(); if (FamilyDoc) SolveConstraints(); }
 
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
         {

@@ -21,7 +21,31 @@ namespace Autodesk.Revit.DB
         internal List<GeometryObject> Geometry = new List<GeometryObject>();
         /// <summary>Extent of the family's 2D lines (a title block's sheet outline).</summary>
         internal XYZ LinesMin, LinesMax;
+        /// <summary>The family document as it was loaded, so each type's geometry follows its parameters.</summary>
+        internal string Source;
+        [NonSerialized] private Dictionary<long, (string Key, List<GeometryObject> Geometry)> _solved;
         internal override bool NameMustBeUnique => true;
+
+        /// <summary>The forms of the family with the symbol's parameter values, as the family's constraints place them.</summary>
+        internal List<GeometryObject> GeometryFor(FamilySymbol symbol)
+        {
+            if (Source == null || symbol == null) return Geometry;
+            var key = string.Join(",", symbol.Params.Select(p => p.Key + "=" + p.D));
+            _solved ??= new Dictionary<long, (string, List<GeometryObject>)>();
+            if (_solved.TryGetValue(symbol.IdValue, out var done) && done.Key == key) return done.Geometry;
+            var fam = (Document)ModelSerializer.Deserialize(System.Text.Json.Nodes.JsonNode.Parse(Source), typeof(Document));
+            fam.AfterLoad(null);
+            var type = new FamilyType { TypeName = symbol.Name };
+            foreach (var p in fam.Family.Params.Where(p => p.Storage == StorageType.Double))
+                if (symbol.Params.FirstOrDefault(x => x.Key == p.Key) is Parameter sp) type.Doubles[p.Name] = sp.D;
+            fam.Family.Types = new List<FamilyType> { type };
+            fam.Family.Current = 0;
+            fam.Loading = true;
+            fam.SolveConstraints();
+            var geometry = fam.FormGeometry();
+            _solved[symbol.IdValue] = (key, geometry);
+            return geometry;
+        }
 
         public Category FamilyCategory
         {
@@ -109,7 +133,8 @@ namespace Autodesk.Revit.DB
                 if (half <= 0 || OpeningHeight <= 0) return null;
                 return new List<GeometryObject> { Shapes.Band(p - d * half, p + d * half, Math.Max(w.Width / 2, 1e-3), SillZ, SillZ + OpeningHeight) };
             }
-            var box = fam == null || fam.Geometry.Count == 0 ? null : new GeometryElement(fam.Geometry).GetBoundingBox();
+            var forms = fam?.GeometryFor(Symbol);
+            var box = forms == null || forms.Count == 0 ? null : new GeometryElement(forms).GetBoundingBox();
             if (box == null) return null;
             if (Structural == StructuralType.Beam && LocationData is LocationCurve lc)
             {
@@ -124,7 +149,7 @@ namespace Autodesk.Revit.DB
                     .Select(q => t.OfPoint(q)).ToList();
                 return TopZ - BaseZ <= 1e-9 ? null : new List<GeometryObject> { Shapes.Prism(outline, BaseZ, TopZ - BaseZ) };
             }
-            return new GeometryElement(fam.Geometry).Transformed(t).ToList();
+            return new GeometryElement(forms).Transformed(t).ToList();
         }
 
         internal static FamilyInstance Place(Document doc, FamilySymbol symbol, Location loc, Level level, StructuralType st, Element host)
@@ -236,6 +261,25 @@ namespace Autodesk.Revit.DB
         public SketchPlane Sketch => Doc.GetElement(new ElementId(SketchId)) as SketchPlane;
         public double StartOffset { get => Start; set { Doc.RequireTransaction(); Start = value; } }
         public double EndOffset { get => End; set { Doc.RequireTransaction(); End = value; } }
+
+        /// <summary>Moves the face of that reference index along its normal until it passes through the point.</summary>
+        internal void MoveFace(int index, XYZ target)
+        {
+            var face = get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>().SelectMany(s => s.Faces)
+                .OfType<PlanarFace>().FirstOrDefault(f => f.Reference?.Index == index);
+            if (face == null) return;
+            var n = face.FaceNormal;
+            var by = (target - face.Origin).DotProduct(n);
+            if (Math.Abs(by) < 1e-9) return;
+            var along = n.DotProduct(Sketch.GetPlane().Normal);
+            if (Math.Abs(along) > 0.99)
+            {
+                if ((Start > End) == (along > 0)) Start += by * along; else End += by * along;
+                return;
+            }
+            XYZ Moved(XYZ p) => Math.Abs((p - face.Origin).DotProduct(n)) < 1e-6 ? p + n * by : p;
+            Profile = Profile.Select(l => l.Select(c => c is Line ? (Curve)Line.CreateBound(Moved(c.GetEndPoint(0)), Moved(c.GetEndPoint(1))) : c).ToList()).ToList();
+        }
 
         internal override List<GeometryObject> BuildGeometry(Options options)
         {
@@ -365,9 +409,49 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
+        /// <summary>
+        /// A family's constraints, as Regenerate applies them: each dimension labelled with a
+        /// parameter of the current type sets the distance between its two planes (the newer plane
+        /// moves, or both about the middle one of an equal dimension holding them), then each face
+        /// aligned to a plane or level moves onto it.
+        /// </summary>
+        internal void SolveConstraints()
+        {
+            var type = FamilyManager.CurrentType;
+            var dims = Elements.OfType<Dimension>().ToList();
+            foreach (var d in dims.Where(d => d.Label != null && d.Refs.Count == 2 && type != null && type.Doubles.ContainsKey(d.Label)))
+            {
+                var dir = ((Line)d.DimLine).Direction;
+                var at = d.Measure();
+                var value = type.Doubles[d.Label] * (at[1] >= at[0] ? 1 : -1);
+                var equal = dims.FirstOrDefault(e => e.Equal && e.Refs.Count == 3 && d.Refs.All(r => e.Refs.Any(x => x.ElementId == r.ElementId)));
+                if (equal != null)
+                {
+                    var mid = equal.Refs.First(x => d.Refs.All(r => r.ElementId != x.ElementId));
+                    var c = (PointOf(mid) - ((Line)d.DimLine).Origin).DotProduct(dir);
+                    MovePlane(d.Refs[0], dir * (c - value / 2 - at[0]));
+                    MovePlane(d.Refs[1], dir * (c + value / 2 - at[1]));
+                }
+                else if (d.Refs[1].ElementId.Value > d.Refs[0].ElementId.Value) MovePlane(d.Refs[1], dir * (at[0] + value - at[1]));
+                else MovePlane(d.Refs[0], dir * (at[1] - value - at[0]));
+            }
+            foreach (var d in dims.Where(d => d.Alignment))
+                if (GetElement(d.Refs[1].ElementId) is Extrusion ext && PointOf(d.Refs[0]) is XYZ target)
+                    ext.MoveFace(d.Refs[1].Index, target);
+        }
+
+        private void MovePlane(Reference r, XYZ by)
+        {
+            if (!(GetElement(r.ElementId) is ReferencePlane p) || by.IsZeroLength()) return;
+            p.Bubble += by; p.Free += by;
+        }
+
         internal FamilyData Family;
         public FamilyManager FamilyManager => FamilyDoc ? new FamilyManager(this) : null;
         public Family OwnerFamily => FamilyDoc ? GetElement(new ElementId(Family.OwnerFamilyId)) as Family : null;
+
+        internal List<GeometryObject> FormGeometry() => Elements.Where(e => e is GenericForm || e is DirectShape)
+            .Select(e => e.BuildGeometry(new Options())).Where(g => g != null).SelectMany(g => g).ToList();
 
         /// <summary>Loads this family into a project: a Family element, one symbol per family type, its geometry.</summary>
         public Family LoadFamily(Document targetDocument)
@@ -375,8 +459,7 @@ namespace Autodesk.Revit.DB
             if (!FamilyDoc) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a family document can be loaded.");
             if (targetDocument.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The target document has an open transaction.");
             var name = Title;
-            var geometry = Elements.Where(e => e is GenericForm || e is DirectShape)
-                .Select(e => e.BuildGeometry(new Options())).Where(g => g != null).SelectMany(g => g).ToList();
+            var geometry = FormGeometry();
             var curves = Elements.OfType<CurveElement>().SelectMany(c => c.C.Tessellate()).ToList();
             var lines = BoundingBoxXYZ.Around(curves);
             using var t = new Transaction(targetDocument, "Load family");
@@ -386,6 +469,7 @@ namespace Autodesk.Revit.DB
             fam.FamilyCategoryId = Family.CategoryId;
             fam.CategoryIdValue = Family.CategoryId;
             fam.Geometry = geometry;
+            fam.Source = ModelSerializer.Serialize(this).ToJsonString();
             fam.LinesMin = lines?.Min; fam.LinesMax = lines?.Max;
             var types = Family.Types.Count > 0 ? Family.Types : new List<FamilyType> { new FamilyType { TypeName = name } };
             foreach (var ft in types)
