@@ -998,7 +998,12 @@ internal sealed class FamilyFactory
             var rfa = Path.Combine(dir, string.Concat(familyName.Split(Path.GetInvalidFileNameChars())) + ".rfa");
             fam.SaveAs(rfa, new SaveAsOptions { OverwriteExistingFile = true });
             var loaded = fam.LoadFamily(_doc);
-            loaded.Name = familyName; // one symbol per published id, never a source name
+            using (var rename = new Transaction(_doc, "QUALEZA khung tên"))
+            {
+                rename.Start();
+                loaded.Name = familyName; // one symbol per published id, never a source name
+                rename.Commit();
+            }
             return loaded.GetFamilySymbolIds().Select(id => _doc.GetElement(id))
                 .OfType<FamilySymbol>().FirstOrDefault();
         }

@@ -259,6 +259,7 @@ namespace Autodesk.Revit.DB
             {
                 if (!(document.GetElement(titleBlockTypeId) is FamilySymbol tb) || tb.Family?.FamilyCategoryId != (long)BuiltInCategory.OST_TitleBlocks)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("titleBlockTypeId is not a title block type.");
+                tb.Active = true; // a sheet puts its title block in use
                 var inst = FamilyInstance.Place(document, tb, new LocationPoint { P = XYZ.Zero }, null, Structure.StructuralType.NonStructural, null);
                 inst.OwnerViewIdValue = s.IdValue;
                 s.TitleBlockId = inst.IdValue;
