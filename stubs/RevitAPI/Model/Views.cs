@@ -109,6 +109,15 @@ namespace Autodesk.Revit.DB
         public ViewDiscipline Discipline { get => Disc; set { Doc.RequireTransaction(); Disc = value; } }
         public PlanViewRange GetViewRange() => ModelSerializer.Clone(Range);
 
+        /// <summary>Model elements reaching between the view depth and the top clip; those without geometry always.</summary>
+        internal override bool ShowsModel(Element e)
+        {
+            if (!base.ShowsModel(e)) return false;
+            var box = e.get_BoundingBox(null);
+            double At(PlanViewPlane p) => ((Doc.GetElement(Range.GetLevelId(p)) as Level) ?? GenLevel)?.Elevation + Range.GetOffset(p) ?? Org.Z;
+            return box == null || box.Max.Z >= At(PlanViewPlane.ViewDepthPlane) - 1e-6 && box.Min.Z <= At(PlanViewPlane.TopClipPlane) + 1e-6;
+        }
+
         /// <summary>Top above cut above bottom, and the view depth not above the bottom (all against the view's level).</summary>
         public void SetViewRange(PlanViewRange range)
         {
@@ -161,6 +170,19 @@ namespace Autodesk.Revit.DB
             var mark = document.AddElement(new Element { ElementName = v.ElementName, LocationData = new LocationPoint { P = sectionBox.Transform.Origin } }, BuiltInCategory.OST_Viewers);
             v.MarkId = mark.IdValue;
             return v;
+        }
+        /// <summary>Model elements whose box reaches into the section's depth (and its crop, when on); those without geometry always.</summary>
+        internal override bool ShowsModel(Element e)
+        {
+            if (!base.ShowsModel(e)) return false;
+            var box = e.get_BoundingBox(null);
+            if (box == null) return true;
+            var inv = Crop.Transform.Inverse;
+            var corners = new[] { box.Min.X, box.Max.X }.SelectMany(x => new[] { box.Min.Y, box.Max.Y }.SelectMany(y => new[] { box.Min.Z, box.Max.Z }.Select(z => inv.OfPoint(new XYZ(x, y, z)))));
+            var local = BoundingBoxXYZ.Around(corners);
+            bool Over(double a0, double a1, double b0, double b1) => a1 >= b0 - 1e-6 && a0 <= b1 + 1e-6;
+            return Over(local.Min.Z, local.Max.Z, Crop.Min.Z, Crop.Max.Z)
+                && (!CropActive || Over(local.Min.X, local.Max.X, Crop.Min.X, Crop.Max.X) && Over(local.Min.Y, local.Max.Y, Crop.Min.Y, Crop.Max.Y));
         }
         internal override IEnumerable<ElementId> Dependents() => base.Dependents().Concat(MarkId >= 0 ? new[] { new ElementId(MarkId) } : new ElementId[0]);
     }
