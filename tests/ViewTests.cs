@@ -56,6 +56,10 @@ namespace Qualeza.RevitAddin.Tests
                 Assert.Equal(new[] { walls["T4"].Id, walls["T2"].Id }, dims[0].References.Select(r => r.ElementId));
                 Assert.Equal(new[] { grids["1"].Id, grids["2"].Id }, dims[1].References.Select(r => r.ElementId));
             }
+            var door = HostRun.All<FamilyInstance>(doc).Single(f => Uid(f) == "C1");
+            var tag = HostRun.All<IndependentTag>(doc).Single();
+            Assert.Equal((views["V1"].Id, door.Id, true), (tag.OwnerViewId, tag.TaggedLocalElementId, tag.HasLeader));
+            Assert.Equal("Đ1", door.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString());
             // Mặt cắt nhìn theo +Y từ (-1000, 2000): chữ ở (1500, 3500) bản vẽ là x 500, cao 3500.
             var note = new FilteredElementCollector(doc).WherePasses(new ElementOwnerViewFilter(views["V2"].Id)).OfType<TextNote>().First();
             Assert.True(note.Coord.IsAlmostEqualTo(new XYZ(500 * Mm, 2000 * Mm, 3500 * Mm)));
