@@ -250,25 +250,19 @@ namespace Autodesk.Revit.DB
         public override Curve CreateReversed() => new Ellipse(_center, _rx, _ry, _x, -_y, -_end, -_start);
     }
 
-    public partial class CurveArray : IEnumerable<Curve>
+    /// <summary>The API's array classes: items in order, with Size, Append and get_Item.</summary>
+    public abstract class ItemArray<T> : IEnumerable<T>
     {
-        private List<Curve> _items = new List<Curve>();
+        private List<T> _items = new List<T>();
         public int Size => _items.Count;
         public bool IsEmpty => _items.Count == 0;
-        public void Append(Curve curve) => _items.Add(curve);
-        public Curve get_Item(int index) => _items[index];
-        public IEnumerator<Curve> GetEnumerator() => _items.GetEnumerator();
+        public void Append(T item) => _items.Add(item);
+        public T get_Item(int index) => _items[index];
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class CurveArrArray : IEnumerable<CurveArray>
-    {
-        private List<CurveArray> _items = new List<CurveArray>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(CurveArray array) => _items.Add(array);
-        public CurveArray get_Item(int index) => _items[index];
-        public IEnumerator<CurveArray> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public partial class CurveArray : ItemArray<Curve> { }
+
+    public partial class CurveArrArray : ItemArray<CurveArray> { }
 }

@@ -110,16 +110,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class FaceArray : IEnumerable<Face>
-    {
-        private List<Face> _items = new List<Face>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(Face face) => _items.Add(face);
-        public Face get_Item(int index) => _items[index];
-        public IEnumerator<Face> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public partial class FaceArray : ItemArray<Face> { }
 
     public abstract partial class Face : GeometryObject
     {

@@ -178,16 +178,7 @@ namespace Autodesk.Revit.DB
         internal int EdgeIndex;
     }
 
-    public partial class ModelCurveArray : IEnumerable<ModelCurve>
-    {
-        private readonly List<ModelCurve> _items = new List<ModelCurve>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(ModelCurve c) => _items.Add(c);
-        public ModelCurve get_Item(int index) => _items[index];
-        public IEnumerator<ModelCurve> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public partial class ModelCurveArray : ItemArray<ModelCurve> { }
 
     public partial class RoofBase : HostObject { }
 

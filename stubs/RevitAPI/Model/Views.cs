@@ -472,16 +472,7 @@ namespace Autodesk.Revit.DB
 
     // ---------------------------------------------------------------- dimensions
 
-    public partial class ReferenceArray : IEnumerable<Reference>
-    {
-        private readonly List<Reference> _items = new List<Reference>();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public void Append(Reference reference) => _items.Add(reference);
-        public Reference get_Item(int index) => _items[index];
-        public IEnumerator<Reference> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public partial class ReferenceArray : ItemArray<Reference> { }
 
     public partial class DimensionSegment
     {
