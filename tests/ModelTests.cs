@@ -38,7 +38,9 @@ namespace Qualeza.RevitAddin.Tests
         [Fact]
         public void BuildsEveryGroupAndSkipsTheOpeningWithoutItsWall()
         {
-            Assert.Contains("Tường 5/5 · Cửa 4/5 · Sàn 2/2 · Mái 2/2", _h.Log);
+            Assert.Contains("Tường 6/6 · Cửa 4/5 · Sàn 2/2 · Mái 2/2", _h.Log);
+            // Tầng không có trong gói: tường về tầng đầu tiên, như ResolveLevelId nói.
+            Assert.Equal(_h.ByUid<Level>("L1").Id, _h.ByUid<Wall>("T9").LevelId);
             Assert.Contains("Cầu thang 2/2 · Phòng 2/2", _h.Log);
             Assert.Contains("bỏ qua cửa C9", _h.Log);
             Assert.DoesNotContain("LỖI", _h.Log);
