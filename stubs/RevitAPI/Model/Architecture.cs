@@ -242,7 +242,10 @@ namespace Autodesk.Revit.DB.Architecture
         public void Dispose() => Cancel();
     }
 
-    public partial class RailingType : ElementType { }
+    public partial class RailingType : ElementType
+    {
+        internal double TopRailHeight = 900 / 304.8;
+    }
 
     public partial class Railing : Element
     {
@@ -263,7 +266,8 @@ namespace Autodesk.Revit.DB.Architecture
         internal override List<GeometryObject> BuildGeometry(Options options)
         {
             var z = ((Doc.GetElement(LevelId) as Level)?.Elevation ?? 0) + (LookupParameter("Base Offset")?.AsDouble() ?? 0);
-            return Path.Select(c => (GeometryObject)Shapes.Band(c.GetEndPoint(0), c.GetEndPoint(1), 25 / 304.8, z, z + 900 / 304.8)).ToList();
+            var h = (Doc.GetElement(GetTypeId()) as RailingType)?.TopRailHeight ?? 0;
+            return h <= 0 ? null : Path.Select(c => (GeometryObject)Shapes.Band(c.GetEndPoint(0), c.GetEndPoint(1), 25 / 304.8, z, z + h)).ToList();
         }
     }
 }
