@@ -113,10 +113,10 @@ namespace Autodesk.Revit.DB.Architecture
 
     public partial class StairsType : ElementType
     {
-        internal double MaxRiser = 180 / 304.8, MinTread = 250 / 304.8;
+        internal double MaxRiser = 180 / 304.8, MinTread = 250 / 304.8, MinWidth = 1000 / 304.8;
         public double MaxRiserHeight { get => MaxRiser; set { Doc.RequireTransaction(); MaxRiser = value; } }
         public double MinTreadDepth { get => MinTread; set { Doc.RequireTransaction(); MinTread = value; } }
-        public double MinRunWidth => 1000 / 304.8;
+        public double MinRunWidth => MinWidth;
     }
 
     public enum StairsRunJustification { Left = 0, Center = 1, Right = 2, LeftExterior = 3, RightExterior = 4 }
