@@ -1201,8 +1201,10 @@ namespace Qualeza.RevitAddin
                 inst.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.Set(MmToFt(c.BaseOffsetMm + c.UnconnectedHeightMm));
             }
             // Rotation is about the vertical line through the placement point, after the level
-            // constraints are set.
-            Rotate(inst, at, c.RotationDeg);
+            // constraints are set. An updated column keeps its turn, so only the difference to the
+            // package's angle is applied; otherwise each import would turn it again.
+            var turned = inst.Location is LocationPoint now ? now.Rotation * 180 / Math.PI : 0;
+            Rotate(inst, at, c.RotationDeg - turned);
             TagElement(inst, c.Id);
             return inst.Id;
         }

@@ -44,6 +44,12 @@ namespace Qualeza.RevitAddin.Tests
             var lavabo = fixtures.Single(f => f.Symbol.FamilyName.Contains("Lavabo"));
             Assert.Equal(1000, ((LocationPoint)lavabo.Location).Point.X * Ft, 6);
             Assert.Equal((500.0, 400.0, 850.0), Size(lavabo));
+
+            // Nhập lại: cột đã xoay giữ nguyên góc của gói, không xoay thêm.
+            HostRun.Start("QUALEZA_OPEN", package);
+            var again = HostRun.Open(Path.ChangeExtension(package, ".rvt"));
+            var turned = HostRun.All<FamilyInstance>(again).Single(f => f.Id == columns[1].Id);
+            Assert.Equal((400.0, 300.0, 3300.0), Size(turned));
         }
     }
 }
