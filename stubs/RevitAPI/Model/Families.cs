@@ -17,22 +17,20 @@ namespace Autodesk.Revit.DB
     public partial class Family : Element
     {
         internal long FamilyCategoryId = -1;
-        /// <summary>Geometry of the family's forms, in family coordinates, kept when it was loaded.</summary>
-        internal List<GeometryObject> Geometry = new List<GeometryObject>();
         /// <summary>Extent of the family's 2D lines (a title block's sheet outline).</summary>
         internal XYZ LinesMin, LinesMax;
         /// <summary>The family document as it was loaded, so each type's geometry follows its parameters.</summary>
         internal string Source;
-        [NonSerialized] private Dictionary<long, (string Key, List<GeometryObject> Geometry)> _solved;
+        [NonSerialized] internal Dictionary<long, (string Key, List<GeometryObject> Geometry)> Solved;
         internal override bool NameMustBeUnique => true;
 
         /// <summary>The forms of the family with the symbol's parameter values, as the family's constraints place them.</summary>
         internal List<GeometryObject> GeometryFor(FamilySymbol symbol)
         {
-            if (Source == null || symbol == null) return Geometry;
+            if (Source == null || symbol == null) return new List<GeometryObject>();
             var key = string.Join(",", symbol.Params.Select(p => p.Key + "=" + p.D));
-            _solved ??= new Dictionary<long, (string, List<GeometryObject>)>();
-            if (_solved.TryGetValue(symbol.IdValue, out var done) && done.Key == key) return done.Geometry;
+            Solved ??= new Dictionary<long, (string, List<GeometryObject>)>();
+            if (Solved.TryGetValue(symbol.IdValue, out var done) && done.Key == key) return done.Geometry;
             var fam = (Document)ModelSerializer.Deserialize(System.Text.Json.Nodes.JsonNode.Parse(Source), typeof(Document));
             fam.AfterLoad(null);
             var type = new FamilyType { TypeName = symbol.Name };
@@ -43,7 +41,7 @@ namespace Autodesk.Revit.DB
             fam.Loading = true;
             fam.SolveConstraints();
             var geometry = fam.FormGeometry();
-            _solved[symbol.IdValue] = (key, geometry);
+            Solved[symbol.IdValue] = (key, geometry);
             return geometry;
         }
 
@@ -453,13 +451,12 @@ namespace Autodesk.Revit.DB
         internal List<GeometryObject> FormGeometry() => Elements.Where(e => e is GenericForm || e is DirectShape)
             .Select(e => e.BuildGeometry(new Options())).Where(g => g != null).SelectMany(g => g).ToList();
 
-        /// <summary>Loads this family into a project: a Family element, one symbol per family type, its geometry.</summary>
+        /// <summary>Loads this family into a project: a Family element, one symbol per family type, the family document itself.</summary>
         public Family LoadFamily(Document targetDocument)
         {
             if (!FamilyDoc) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Only a family document can be loaded.");
             if (targetDocument.IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The target document has an open transaction.");
             var name = Title;
-            var geometry = FormGeometry();
             var curves = Elements.OfType<CurveElement>().SelectMany(c => c.C.Tessellate()).ToList();
             var lines = BoundingBoxXYZ.Around(curves);
             using var t = new Transaction(targetDocument, "Load family");
@@ -468,8 +465,8 @@ namespace Autodesk.Revit.DB
                 ?? targetDocument.AddElement(new Family { ElementName = name });
             fam.FamilyCategoryId = Family.CategoryId;
             fam.CategoryIdValue = Family.CategoryId;
-            fam.Geometry = geometry;
             fam.Source = ModelSerializer.Serialize(this).ToJsonString();
+            fam.Solved = null;
             fam.LinesMin = lines?.Min; fam.LinesMax = lines?.Max;
             var types = Family.Types.Count > 0 ? Family.Types : new List<FamilyType> { new FamilyType { TypeName = name } };
             foreach (var ft in types)
