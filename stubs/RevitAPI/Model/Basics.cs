@@ -43,17 +43,15 @@ namespace Autodesk.Revit.DB
         public bool IsCurved => !(C is Line);
         internal override bool NameMustBeUnique => true;
 
-        public static Grid Create(Document document, Line line)
+        public static Grid Create(Document document, Line line) => Add(document, line);
+        public static Grid Create(Document document, Arc arc) => Add(document, arc);
+
+        /// <summary>A grid on the curve, named by the first free number.</summary>
+        private static Grid Add(Document document, Curve curve)
         {
             int n = 1;
             while (document.Elements.OfType<Grid>().Any(g => g.ElementName == n.ToString())) n++;
-            return document.AddElement(new Grid { C = line, ElementName = n.ToString() }, BuiltInCategory.OST_Grids);
-        }
-        public static Grid Create(Document document, Arc arc)
-        {
-            int n = 1;
-            while (document.Elements.OfType<Grid>().Any(g => g.ElementName == n.ToString())) n++;
-            return document.AddElement(new Grid { C = arc, ElementName = n.ToString() }, BuiltInCategory.OST_Grids);
+            return document.AddElement(new Grid { C = curve, ElementName = n.ToString() }, BuiltInCategory.OST_Grids);
         }
     }
 

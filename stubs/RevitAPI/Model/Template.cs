@@ -57,15 +57,21 @@ namespace Autodesk.Revit.DB
                 ViewPlan.Create(doc, types[ViewFamily.FloorPlan].Id, level.Id);
 
             doc.SetDefaultType(ElementTypeGroup.TextNoteType, TextType(doc, "2.5mm Arial").Id);
-            var solid = FillPatternElement.Create(doc, FillPattern.CreateSolid("<Solid fill>"));
+            var black = SolidBlack(doc);
             var hatch = new FillPattern("Diagonal crosshatch", FillPatternTarget.Drafting, FillPatternHostOrientation.ToView);
             hatch.SetFillGrids(new List<FillGrid> { new FillGrid { Angle = Math.PI / 4, Offset = 3 * Mm }, new FillGrid { Angle = -Math.PI / 4, Offset = 3 * Mm } });
             var hatchElement = FillPatternElement.Create(doc, hatch);
-            var black = doc.AddElement(new FilledRegionType { ElementName = "Solid Black", Fg = solid.IdValue }, BuiltInCategory.OST_DetailComponents);
             doc.AddElement(new FilledRegionType { ElementName = "Diagonal Crosshatch", Fg = hatchElement.IdValue }, BuiltInCategory.OST_DetailComponents);
             doc.SetDefaultType(ElementTypeGroup.FilledRegionType, black.Id);
             var viewport = doc.AddElement(new ElementType { ElementName = "Title w Line" }, BuiltInCategory.OST_Viewports);
             viewport.AddParam(BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, StorageType.Integer, 1);
+        }
+
+        /// <summary>The solid fill pattern and the "Solid Black" filled region type drawn with it.</summary>
+        internal static FilledRegionType SolidBlack(Document doc)
+        {
+            var solid = FillPatternElement.Create(doc, FillPattern.CreateSolid("<Solid fill>"));
+            return doc.AddElement(new FilledRegionType { ElementName = "Solid Black", Fg = solid.IdValue }, BuiltInCategory.OST_DetailComponents);
         }
 
         internal static TextNoteType TextType(Document doc, string name)
@@ -124,8 +130,7 @@ namespace Autodesk.Revit.DB
             {
                 doc.AddElement(new ViewDrafting { Kind = ViewType.DrawingSheet, ElementName = "Sheet" }, BuiltInCategory.OST_Views);
                 ProjectTemplate.TextType(doc, "2.5mm Arial");
-                var solid = FillPatternElement.Create(doc, FillPattern.CreateSolid("<Solid fill>"));
-                doc.AddElement(new FilledRegionType { ElementName = "Solid Black", Fg = solid.IdValue }, BuiltInCategory.OST_DetailComponents);
+                ProjectTemplate.SolidBlack(doc);
                 return;
             }
 
