@@ -42,6 +42,13 @@ namespace Qualeza.RevitAddin.Tests
 
         internal static Document Open(string rvt) => new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(rvt);
 
+        /// <summary>The package uid RevitBuilder stored on the element, or null.</summary>
+        internal static string Uid(Element e)
+        {
+            var entity = e.GetEntity(Autodesk.Revit.DB.ExtensibleStorage.Schema.Lookup(new Guid("8D43A950-5E81-4926-9C1B-8E973026B110")));
+            return entity.IsValid() ? entity.Get<string>("QualezaUid") : null;
+        }
+
         internal static List<T> All<T>(Document doc) where T : Element =>
             new FilteredElementCollector(doc).OfClass(typeof(T)).Cast<T>().ToList();
 

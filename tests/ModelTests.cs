@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Xunit;
 
 namespace Qualeza.RevitAddin.Tests
@@ -22,11 +21,7 @@ namespace Qualeza.RevitAddin.Tests
             Doc = HostRun.Open(Path.ChangeExtension(package, ".rvt"));
         }
 
-        internal T ByUid<T>(string uid) where T : Element
-        {
-            var schema = Schema.Lookup(new Guid("8D43A950-5E81-4926-9C1B-8E973026B110"));
-            return HostRun.All<T>(Doc).Single(e => e.GetEntity(schema).IsValid() && e.GetEntity(schema).Get<string>("QualezaUid") == uid);
-        }
+        internal T ByUid<T>(string uid) where T : Element => HostRun.All<T>(Doc).Single(e => HostRun.Uid(e) == uid);
     }
 
     public class ModelTests : IClassFixture<FullHouse>

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Xunit;
 
 namespace Qualeza.RevitAddin.Tests
@@ -10,12 +9,6 @@ namespace Qualeza.RevitAddin.Tests
     public class ViewTests
     {
         private const double Mm = 1 / 304.8;
-
-        private static string Uid(Element e)
-        {
-            var entity = e.GetEntity(Schema.Lookup(new Guid("8D43A950-5E81-4926-9C1B-8E973026B110")));
-            return entity.IsValid() ? entity.Get<string>("QualezaUid") : null;
-        }
 
         private static (Document Doc, string Log, string Dialog) Run()
         {
@@ -31,13 +24,13 @@ namespace Qualeza.RevitAddin.Tests
             var (doc, log, dialog) = Run();
             Assert.Contains("View 3/3", dialog);
             Assert.DoesNotContain("LỖI", log);
-            var views = HostRun.All<View>(doc).Where(v => Uid(v) is "V1" or "V2" or "V3").ToDictionary(Uid);
+            var views = HostRun.All<View>(doc).Where(v => HostRun.Uid(v) is "V1" or "V2" or "V3").ToDictionary(HostRun.Uid);
             Assert.IsType<ViewPlan>(views["V1"]);
             Assert.IsType<ViewSection>(views["V2"]);
             Assert.IsType<ViewDrafting>(views["V3"]);
             Assert.Equal(1200 * Mm, ((ViewPlan)views["V1"]).GetViewRange().GetOffset(PlanViewPlane.CutPlane), 6);
 
-            var walls = HostRun.All<Wall>(doc).ToDictionary(Uid);
+            var walls = HostRun.All<Wall>(doc).ToDictionary(HostRun.Uid);
             var grids = HostRun.All<Grid>(doc).ToDictionary(g => g.Name);
             foreach (var view in views.Values)
             {
@@ -56,7 +49,7 @@ namespace Qualeza.RevitAddin.Tests
                 Assert.Equal(new[] { walls["T4"].Id, walls["T2"].Id }, dims[0].References.Select(r => r.ElementId));
                 Assert.Equal(new[] { grids["1"].Id, grids["2"].Id }, dims[1].References.Select(r => r.ElementId));
             }
-            var door = HostRun.All<FamilyInstance>(doc).Single(f => Uid(f) == "C1");
+            var door = HostRun.All<FamilyInstance>(doc).Single(f => HostRun.Uid(f) == "C1");
             var tag = HostRun.All<IndependentTag>(doc).Single();
             Assert.Equal((views["V1"].Id, door.Id, true), (tag.OwnerViewId, tag.TaggedLocalElementId, tag.HasLeader));
             Assert.Equal("Đ1", door.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString());
@@ -76,7 +69,7 @@ namespace Qualeza.RevitAddin.Tests
             Assert.Equal("QZ khung A3", block.Symbol.FamilyName);
             Assert.Equal(420 * Mm, sheet.Outline.Max.U - sheet.Outline.Min.U, 6);
 
-            var ports = HostRun.All<Viewport>(doc).Where(p => p.SheetId == sheet.Id).ToDictionary(p => Uid(doc.GetElement(p.ViewId)));
+            var ports = HostRun.All<Viewport>(doc).Where(p => p.SheetId == sheet.Id).ToDictionary(p => HostRun.Uid(doc.GetElement(p.ViewId)));
             Assert.True(ports["V1"].GetBoxCenter().IsAlmostEqualTo(new XYZ(110 * Mm, 160 * Mm, 0)));
             Assert.True(ports["V2"].GetBoxCenter().IsAlmostEqualTo(new XYZ(300 * Mm, 160 * Mm, 0)));
             var plan = (View)doc.GetElement(ports["V1"].ViewId);
