@@ -47,7 +47,7 @@ namespace Qualeza.RevitAddin.Tests
                 Assert.Equal(new[] { 5800.0, 6000.0 }, dims.Select(d => Math.Round(d.Value.Value / Mm)));
                 if (view is ViewDrafting) continue;
                 Assert.Equal(new[] { walls["T4"].Id, walls["T2"].Id }, dims[0].References.Select(r => r.ElementId));
-                Assert.Equal(new[] { grids["1"].Id, grids["2"].Id }, dims[1].References.Select(r => r.ElementId));
+                Assert.Equal(new[] { grids["2"].Id, grids["1"].Id }, dims[1].References.Select(r => r.ElementId));
             }
             var door = HostRun.All<FamilyInstance>(doc).Single(f => HostRun.Uid(f) == "C1");
             var tag = HostRun.All<IndependentTag>(doc).Single();

@@ -504,7 +504,7 @@ namespace Autodesk.Revit.DB
         public ReferenceArray References { get { var a = new ReferenceArray(); foreach (var r in Refs) a.Append(r); return a; } }
         public int NumberOfSegments => Segs.Count;
         public DimensionSegmentArray Segments => new DimensionSegmentArray(Segs);
-        public double? Value => Refs.Count == 2 ? Measure()[1] - Measure()[0] : (double?)null;
+        public double? Value => Refs.Count == 2 ? Math.Abs(Measure()[1] - Measure()[0]) : (double?)null;
         public string ValueOverride { get => Override; set { Doc.RequireTransaction(); Override = value ?? ""; } }
         public bool AreSegmentsEqual { get => Equal; set { Doc.RequireTransaction(); Equal = value; } }
         public FamilyParameter FamilyLabel
