@@ -209,8 +209,8 @@ namespace Qualeza.RevitAddin
                 new ElementCategoryFilter(BuiltInCategory.OST_Walls), FindReferenceTarget.Element, view);
             foreach (FamilyInstance fi in imported.Select(doc.GetElement).OfType<FamilyInstance>()
                 .Where(f => f.Host is Wall && f.Category != null
-                         && (ElementIdCompat.get_Value(f.Category.Id) == (int)BuiltInCategory.OST_Doors
-                          || ElementIdCompat.get_Value(f.Category.Id) == (int)BuiltInCategory.OST_Windows)))
+                         && (f.Category.Id.Value == (int)BuiltInCategory.OST_Doors
+                          || f.Category.Id.Value == (int)BuiltInCategory.OST_Windows)))
             {
                 var wall = (Wall)fi.Host;
                 BoundingBoxXYZ bb = fi.get_BoundingBox(null);
@@ -259,9 +259,9 @@ namespace Qualeza.RevitAddin
                 {
                     BoundingBoxXYZ wallBox = wall.get_BoundingBox(null);
                     IEnumerable<string> joined = JoinGeometryUtils.GetJoinedElements(doc, wall)
-                        .Select(i => doc.GetElement(i)?.Category?.Name + " " + ElementIdCompat.get_Value(i).ToString());
+                        .Select(i => doc.GetElement(i)?.Category?.Name + " " + i.Value.ToString());
                     IEnumerable<long> inserts = wall.FindInserts(true, true, true, true)
-                        .Select(i => ElementIdCompat.get_Value(i));
+                        .Select(i => i.Value);
                     try
                     {
                         // A trial instance of the same type is placed and the transaction is

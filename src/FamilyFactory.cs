@@ -194,12 +194,12 @@ internal sealed class FamilyFactory
             .OrderBy(p => p.GetPlane().Origin.X).ToList();
         // Prefers a plane whose name contains Left, ignoring case, but not Center; the Center test
         // uses a plain case-sensitive Contains. Without a match, the leftmost plane is used.
-        var planeL = xPlanes.FirstOrDefault(p => FrameworkCompat.Contains(p.Name, "Left", StringComparison.OrdinalIgnoreCase) && !p.Name.Contains("Center")) ?? xPlanes.FirstOrDefault();
+        var planeL = xPlanes.FirstOrDefault(p => p.Name.Contains("Left", StringComparison.OrdinalIgnoreCase) && !p.Name.Contains("Center")) ?? xPlanes.FirstOrDefault();
         // Mirror of the left search: the last plane named Right, else the rightmost one.
-        var planeR = xPlanes.LastOrDefault(p => FrameworkCompat.Contains(p.Name, "Right", StringComparison.OrdinalIgnoreCase) && !p.Name.Contains("Center")) ?? xPlanes.LastOrDefault();
+        var planeR = xPlanes.LastOrDefault(p => p.Name.Contains("Right", StringComparison.OrdinalIgnoreCase) && !p.Name.Contains("Center")) ?? xPlanes.LastOrDefault();
         // A plane with its normal along Y and Center in its name serves as the middle reference
         // for the equal-spacing dimension.
-        var centreFb = planes.FirstOrDefault(p => Math.Abs(p.Normal.Y) > 0.99 && FrameworkCompat.Contains(p.Name, "Center", StringComparison.OrdinalIgnoreCase));
+        var centreFb = planes.FirstOrDefault(p => Math.Abs(p.Normal.Y) > 0.99 && p.Name.Contains("Center", StringComparison.OrdinalIgnoreCase));
 
         // The lowest level supplies z0, the top of the section; the beam hangs below it.
         var level = new FilteredElementCollector(fam).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).FirstOrDefault();
@@ -812,7 +812,7 @@ internal sealed class FamilyFactory
         // A recursive search sorts paths containing Imperial after the others; OrderBy is stable,
         // so order within each group follows enumeration.
         return Directory.EnumerateFiles(root, rft, SearchOption.AllDirectories)
-            .OrderBy(f => FrameworkCompat.Contains(f, "Imperial", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
+            .OrderBy(f => f.Contains("Imperial", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
             .FirstOrDefault() ?? direct;
     }
 
@@ -1089,8 +1089,8 @@ internal sealed class FamilyFactory
         // ParametricSection.
         var xPlanes = new FilteredElementCollector(fam).OfClass(typeof(ReferencePlane)).Cast<ReferencePlane>()
             .Where(p => Math.Abs(p.Normal.X) > 0.99).OrderBy(p => p.BubbleEnd.X).ToList();
-        var planeL = xPlanes.FirstOrDefault(p => FrameworkCompat.Contains(p.Name, "Left", StringComparison.OrdinalIgnoreCase)) ?? xPlanes.FirstOrDefault();
-        var planeR = xPlanes.FirstOrDefault(p => FrameworkCompat.Contains(p.Name, "Right", StringComparison.OrdinalIgnoreCase)) ?? xPlanes.LastOrDefault();
+        var planeL = xPlanes.FirstOrDefault(p => p.Name.Contains("Left", StringComparison.OrdinalIgnoreCase)) ?? xPlanes.FirstOrDefault();
+        var planeR = xPlanes.FirstOrDefault(p => p.Name.Contains("Right", StringComparison.OrdinalIgnoreCase)) ?? xPlanes.LastOrDefault();
         var x1 = planeL?.BubbleEnd.X ?? 0.0;
         // With no end planes the beam spans 0 to 10 ft.
         var x2 = planeR?.BubbleEnd.X ?? 10.0;

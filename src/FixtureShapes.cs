@@ -53,8 +53,8 @@ namespace Qualeza.RevitAddin
         /// lavabo: mặt bàn đục + hõm lõm nông và họng thoát ở giữa. Khai thác vòi nước ở mặt bàn.
         private static List<Solid> Lavabo(double w, double d, double h)
         {
-            double topZ = h - Num.Clamp(h * 0.10, 0.05, 0.12);   // chiều cao mặt bàn ~ với thân tủ
-            double basinH = Num.Clamp(h * 0.20, 0.12, 0.20);      // độ sâu hõm
+            double topZ = h - Math.Clamp(h * 0.10, 0.05, 0.12);   // chiều cao mặt bàn ~ với thân tủ
+            double basinH = Math.Clamp(h * 0.20, 0.12, 0.20);      // độ sâu hõm
             // The slab runs from y = 0 to d and is basinH thick, so its top face sits at topZ; the
             // front corners get the larger radius, 45% of the smaller of w/2 and d.
             var top = Extrude(RoundedRect(-w / 2, 0, w / 2, d, 0.02, Math.Min(w / 2, d) * 0.45, topZ - basinH), basinH);
@@ -77,8 +77,8 @@ namespace Qualeza.RevitAddin
         /// bồn cầu: thân phía sau là hộp, mặt trên là bát trứng, phần trên lõm (khối trụ nổi trên nước).
         private static List<Solid> Toilet(double w, double d, double h)
         {
-            double bowlD = Num.Clamp(d * 0.28, 0.14, 0.24);       // chiều sâu thân hộp phía sau
-            double bowlH = Num.Clamp(h * 0.52, 0.36, 0.44);
+            double bowlD = Math.Clamp(d * 0.28, 0.14, 0.24);       // chiều sâu thân hộp phía sau
+            double bowlH = Math.Clamp(h * 0.52, 0.36, 0.44);
             double rimH = bowlH * 0.6;
             // The rear box spans y from 0 to bowlD and starts at rimH, so its top is at the full
             // height h.
@@ -109,7 +109,7 @@ namespace Qualeza.RevitAddin
             double liftUp = Math.Min(h0, 0.22);
             double body = h0 - liftUp;
             var cabinet = Extrude(RoundedRect(-w / 2, 0, w / 2, d, 0.01, 0.01, body), liftUp);
-            double wall = Num.Clamp(Math.Min(w, d) * 0.07, 0.025, 0.05);
+            double wall = Math.Clamp(Math.Min(w, d) * 0.07, 0.025, 0.05);
             double margin = Math.Max(wall, 0.07);
             // Leaves at least 0.02 m of slab under each basin; with a 0.22 m band the basins are
             // 0.18 deep.
@@ -176,8 +176,8 @@ namespace Qualeza.RevitAddin
             // Radii are capped at half the shorter side less 2 mm, so opposite corner arcs cannot
             // overlap; for the faucet spout's 0.024 width the cap is 0.010.
             double v = Math.Min(x1 - x0, y1 - y0) / 2 - 0.002;
-            double rb = Num.Clamp(rBack, 0.002, v);
-            double rf = Num.Clamp(rFront, 0.002, v);
+            double rb = Math.Clamp(rBack, 0.002, v);
+            double rf = Math.Clamp(rFront, 0.002, v);
             var loop = new CurveLoop();
             // Edges shorter than 0.0001 m, which appear when both radii reach the cap, are skipped
             // rather than passed to Line.CreateBound, which rejects lines that are too short.

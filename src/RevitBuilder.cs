@@ -447,8 +447,8 @@ namespace Qualeza.RevitAddin
             // 0–255; transparency is truncated to an integer and clamped to 0–100, so 150 becomes
             // 100.
             if (bm.ColorRgb.Length == 3)
-                mat.Color = new Color((byte)Num.Clamp(bm.ColorRgb[0], 0, 255), (byte)Num.Clamp(bm.ColorRgb[1], 0, 255), (byte)Num.Clamp(bm.ColorRgb[2], 0, 255));
-            mat.Transparency = Num.Clamp((int)bm.TransparencyPct, 0, 100);
+                mat.Color = new Color((byte)Math.Clamp(bm.ColorRgb[0], 0, 255), (byte)Math.Clamp(bm.ColorRgb[1], 0, 255), (byte)Math.Clamp(bm.ColorRgb[2], 0, 255));
+            mat.Transparency = Math.Clamp((int)bm.TransparencyPct, 0, 100);
             mat.MaterialClass = bm.RevitMaterialClass;
             TagElement(mat, bm.Id);
             // Ảnh hỏng chỉ hỏng vật liệu đó, khai báo và màu vẫn giữ.
@@ -991,7 +991,7 @@ namespace Qualeza.RevitAddin
             // Material names are collected first because BeamKey, used below to group beams, reads
             // them.
             foreach (var bm in pkg.BuildingMaterials)
-                FrameworkCompat.TryAdd(_materialNames, bm.Id, Clean(bm.Name));
+                _materialNames.TryAdd(bm.Id, Clean(bm.Name));
             // Factory calls that create families from templates are collected here and run only
             // after the transaction below has committed.
             var deferred = new List<Action>();
@@ -1010,7 +1010,7 @@ namespace Qualeza.RevitAddin
             // it under BeamFamily and size a type per group.
             if (pkg.Beams.Count > 0 && !new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol))
                     .OfCategory(BuiltInCategory.OST_StructuralFraming).Cast<FamilySymbol>()
-                    .Any(f => beamFamilies.Any(n => FrameworkCompat.Contains(f.FamilyName, n, StringComparison.OrdinalIgnoreCase))))
+                    .Any(f => beamFamilies.Any(n => f.FamilyName.Contains(n, StringComparison.OrdinalIgnoreCase))))
             {
                 var first = pkg.Beams[0];
                 factory.RectBeam(BeamFamily, MmToFt(first.WidthMm), MmToFt(first.HeightMm));
@@ -1090,7 +1090,7 @@ namespace Qualeza.RevitAddin
                 .Cast<FamilySymbol>().ToList();
             foreach (var name in families)
             {
-                var matches = symbols.Where(s => FrameworkCompat.Contains(s.FamilyName, name, StringComparison.OrdinalIgnoreCase)).ToList();
+                var matches = symbols.Where(s => s.FamilyName.Contains(name, StringComparison.OrdinalIgnoreCase)).ToList();
                 if (matches.Count == 0) continue;
                 if (typeName == null)
                 {
@@ -1724,8 +1724,8 @@ namespace Qualeza.RevitAddin
             var skipped = 0;
             // The first line subcategory whose name contains "Center" or "Dash" is used for every
             // non-zero LineType; when none exists those lines keep the default style.
-            var dashed = LineStyle(n => FrameworkCompat.Contains(n, "Center", StringComparison.OrdinalIgnoreCase)
-                                        || FrameworkCompat.Contains(n, "Dash", StringComparison.OrdinalIgnoreCase));
+            var dashed = LineStyle(n => n.Contains("Center", StringComparison.OrdinalIgnoreCase)
+                                        || n.Contains("Dash", StringComparison.OrdinalIgnoreCase));
             foreach (var l in annots.DetailLines)
             {
                 var s = D(l.StartMm);
@@ -2207,7 +2207,7 @@ namespace Qualeza.RevitAddin
         /// <summary>Điểm tự do cho dim: một nét chi tiết ngắn vuông góc hướng dim, kiểu nét ẩn nếu có.</summary>
         private Reference FreePoint(View view, XYZ p, XYZ n, double scale)
         {
-            var invisible = LineStyle(x => FrameworkCompat.Contains(x, "Invisible", StringComparison.OrdinalIgnoreCase));
+            var invisible = LineStyle(x => x.Contains("Invisible", StringComparison.OrdinalIgnoreCase));
             var half = MmToFt(1 * scale);
             var curve = _doc.Create.NewDetailCurve(view, Line.CreateBound(p - n * half, p + n * half));
             if (invisible != null) curve.LineStyle = invisible;
@@ -2354,9 +2354,9 @@ namespace Qualeza.RevitAddin
                 var blocks = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_TitleBlocks)
                     .Cast<FamilySymbol>().ToList();
                 var block = blocks.FirstOrDefault(b =>
-                                FrameworkCompat.Contains(b.FamilyName + " " + b.Name, sh.PaperSize, StringComparison.OrdinalIgnoreCase)
-                                && !FrameworkCompat.Contains(b.Name, "Cover", StringComparison.OrdinalIgnoreCase))
-                         ?? blocks.FirstOrDefault(b => !FrameworkCompat.Contains(b.Name, "Cover", StringComparison.OrdinalIgnoreCase))
+                                (b.FamilyName + " " + b.Name).Contains(sh.PaperSize, StringComparison.OrdinalIgnoreCase)
+                                && !b.Name.Contains("Cover", StringComparison.OrdinalIgnoreCase))
+                         ?? blocks.FirstOrDefault(b => !b.Name.Contains("Cover", StringComparison.OrdinalIgnoreCase))
                          ?? blocks.FirstOrDefault();
                 sheet = ViewSheet.Create(_doc, block?.Id ?? ElementId.InvalidElementId);
             }
