@@ -448,10 +448,10 @@ internal sealed class FamilyFactory
         try
         {
             Describe(rft, fam);
-            // Counts solid parts, mesh fallback parts (lated), parts neither builder could make,
+            // Counts solid parts, mesh fallback parts, parts neither builder could make,
             // and plan symbol lines, all reported in one log line.
             var solids = 0;
-            var lated = 0;
+            var meshes = 0;
             var skipped = 0;
             var planned = 0;
             // Collects the free-form solids so PlanSymbol can hide them in Top and Bottom views.
@@ -478,7 +478,7 @@ internal sealed class FamilyFactory
                         // Each part is tried as a solid first and then as a mesh. Mesh parts are
                         // DirectShapes, not collected in forms, so they are not hidden in plan.
                         if (SolidPart(fam, all, part, matId, forms)) solids++;
-                        else if (MeshPart(fam, all, part, matId)) lated++;
+                        else if (MeshPart(fam, all, part, matId)) meshes++;
                         else skipped++;
                     }
                 }
@@ -490,9 +490,9 @@ internal sealed class FamilyFactory
 
             // Logged before the empty check, so a family with no geometry still reports its
             // counts.
-            _log.Add($"  {familyName}: {solids} khối đặc, {lated} khối lưới, {planned} nét ký hiệu mặt bằng{(skipped > 0 ? $", LỖI: {skipped} phần không dựng được" : "")}");
+            _log.Add($"  {familyName}: {solids} khối đặc, {meshes} khối lưới, {planned} nét ký hiệu mặt bằng{(skipped > 0 ? $", LỖI: {skipped} phần không dựng được" : "")}");
             // When no part could be built, nothing is saved or loaded.
-            if (solids + lated == 0) return null;
+            if (solids + meshes == 0) return null;
             return SaveAndLoad(fam, familyName);
         }
         catch (Exception e)
@@ -1071,11 +1071,11 @@ internal sealed class FamilyFactory
         ext.EndOffset = levels[levels.Count - 1].Elevation;
         fam.Regenerate();
 
-        var bottos = Face(ext, -XYZ.BasisZ);
+        var bottom = Face(ext, -XYZ.BasisZ);
         var top = Face(ext, XYZ.BasisZ);
         // Aligning in the elevation view locks the bottom face to the lowest level and the top
         // face to the highest, so the height follows the levels.
-        if (bottos != null) fam.FamilyCreate.NewAlignment(side, levels[0].GetPlaneReference(), bottos.Reference);
+        if (bottom != null) fam.FamilyCreate.NewAlignment(side, levels[0].GetPlaneReference(), bottom.Reference);
         if (top != null) fam.FamilyCreate.NewAlignment(side, levels[levels.Count - 1].GetPlaneReference(), top.Reference);
     }
 
