@@ -15,7 +15,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using RevitAPI = Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Visual;
 using System.Text;
@@ -270,8 +269,7 @@ namespace Qualeza.RevitAddin
                         using (var tr = new Transaction(doc, "thử đặt lại cửa"))
                         {
                             tr.Start();
-                            XYZ pt = ((LocationPoint)fi.Location).Point;
-                            var again = doc.Create.NewFamilyInstance(pt, fi.Symbol, wall,
+                            var again = doc.Create.NewFamilyInstance(lp.Point, fi.Symbol, wall,
                                 (Level)doc.GetElement(fi.LevelId), StructuralType.NonStructural);
                             doc.Regenerate();
                             bool cutAgain = wall.FindInserts(true, true, true, true).Contains(again.Id);
@@ -308,7 +306,7 @@ namespace Qualeza.RevitAddin
                 {
                     continue;
                 }
-                var diffuse = (ar.GetRenderingAsset() as AssetProperties)
+                var diffuse = ar.GetRenderingAsset()
                     ?.FindByName("generic_diffuse") as AssetPropertyDoubleArray4d;
                 // The texture is the single asset connected to the generic diffuse colour; without
                 // a connection the material is skipped.

@@ -306,7 +306,7 @@ internal sealed class FamilyFactory
         // Bind the extrusion's material to Structural Material, each attempt in
         // its own sub-step so a failure here cannot undo the section locks.
         // Falls back to a writable material parameter of our own.
-        var extMat = ((Element)ext).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM);
+        var extMat = ext.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM);
         // The && short-circuit runs the step only when extMat exists; a throw inside the lambda
         // makes Step roll back and return false.
         var materialBound = extMat != null && Step("vật liệu kết cấu", () =>
@@ -347,7 +347,7 @@ internal sealed class FamilyFactory
             fm.Set(ph, hFt * 1.5);
             fam.Regenerate();
             // Passing null asks for the element's model bounding box rather than one for a view.
-            var bb = ((Element)ext).get_BoundingBox(null);
+            var bb = ext.get_BoundingBox(null);
             flexes = bb != null && Math.Abs((bb.Max.Y - bb.Min.Y) - wFt * 1.5) < 1e-4
                 && Math.Abs((bb.Max.Z - bb.Min.Z) - hFt * 1.5) < 1e-4;
         });
@@ -588,7 +588,7 @@ internal sealed class FamilyFactory
                     if (s.Volume <= 1e-9) continue;
                     var form = FreeFormElement.Create(fam, s);
                     if (matId != ElementId.InvalidElementId)
-                        ((Element)form).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(matId);
+                        form.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(matId);
                     forms.Add(form);
                 }
                 planned = PlanSymbol(fam, planSymbolMm, forms);
@@ -705,7 +705,7 @@ internal sealed class FamilyFactory
                 var form = FreeFormElement.Create(fam, s);
                 forms.Add(form);
                 if (matId != ElementId.InvalidElementId)
-                    ((Element)form).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(matId);
+                    form.get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM)?.Set(matId);
                 any = true;
             }
             // False when no solid with volume came out, so the caller tries the mesh route.
@@ -760,7 +760,7 @@ internal sealed class FamilyFactory
         var mat = (Material)fam.GetElement(Material.Create(fam, name));
         // The first three entries of ColorRgb are cast to bytes as red, green and blue.
         mat.Color = new Color((byte)m.ColorRgb[0], (byte)m.ColorRgb[1], (byte)m.ColorRgb[2]);
-        mat.Transparency = (int)m.TransparencyPct;
+        mat.Transparency = m.TransparencyPct;
         return mat.Id;
     }
 
@@ -958,7 +958,7 @@ internal sealed class FamilyFactory
                 var byStyle = new Dictionary<string, ElementId>();
                 // The first text type in the template is the base copied for every new style;
                 // First throws if the template has none.
-                var labelBase = (TextNoteType)new FilteredElementCollector(fam).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().First();
+                var labelBase = new FilteredElementCollector(fam).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().First();
                 foreach (var note in content.TextNotes.Where(t => !string.IsNullOrWhiteSpace(t.Text)))
                 {
                     var (family, bold) = ParseFont(note.Font);

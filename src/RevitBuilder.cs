@@ -485,7 +485,7 @@ namespace Qualeza.RevitAddin
             {
                 // Asset chép phải có thuộc tính "generic_diffuse" để gắn bitmap.
                 var copy = existing.FirstOrDefault(a =>
-                    ((Autodesk.Revit.DB.Visual.AssetProperties)a.GetRenderingAsset())?.FindByName("generic_diffuse") != null);
+                    a.GetRenderingAsset()?.FindByName("generic_diffuse") != null);
                 if (copy == null) { Log.Add($"  vật liệu {bm.Name}: dự án không có appearance Generic để chép"); return; }
                 asset = copy.Duplicate(name);
             }
@@ -848,8 +848,6 @@ namespace Qualeza.RevitAddin
             // Width and height are written on the type each time, so all openings sharing a type
             // name take the size of the last one processed; families without these parameters keep
             // their own size.
-            symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)?.Set(MmToFt(widthMm));
-            symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM)?.Set(MmToFt(heightMm));
             symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)?.Set(MmToFt(widthMm));
             symbol.get_Parameter(BuiltInParameter.FAMILY_HEIGHT_PARAM)?.Set(MmToFt(heightMm));
             return symbol;
@@ -2047,9 +2045,7 @@ namespace Qualeza.RevitAddin
             // "QUALEZA Arial đậm 3.5mm", and is cached; a type found by that name, or duplicated
             // from the default text type, gets size, font, bold and background set once per run.
             if (paperMm <= 0) paperMm = 2.5;
-            var parsed = FamilyFactory.ParseFont(font);
-            font = parsed.Item1;
-            var bold = parsed.Item2;
+            (font, var bold) = FamilyFactory.ParseFont(font);
             var name = string.Format("QUALEZA {0}{1} {2:0.##}mm", font, bold ? " đậm" : "", paperMm);
             if (_textTypes.TryGetValue(name, out var id)) return id;
             var types = new FilteredElementCollector(_doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
