@@ -1249,7 +1249,7 @@ namespace Qualeza.RevitAddin
             // parameter, and logs an error when neither is writable; it writes and logs only when
             // the value changes.
             if (!_materialsByUid.TryGetValue(materialId, out var matId) || matId == null || matId == ElementId.InvalidElementId) return;
-            var p = symbol.LookupParameter("Vật liệu dầm");
+            var p = symbol.LookupParameter(FamilyFactory.BeamMaterialParam);
             if (p == null || p.IsReadOnly) p = symbol.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
             if (p == null || p.IsReadOnly)
             {
