@@ -64,10 +64,10 @@ namespace Qualeza.RevitAddin
             // difference cuts through the top face instead of stopping flush with it.
             var drain = Extrude(Ellipse(0, d * 0.56, w * 0.36, d * 0.30, topZ - drainH), drainH + 0.01);
             top = BooleanOperationsUtils.ExecuteBooleanOperation(top, drain, BooleanOperationsType.Difference);
-            // Despite its name this is a solid elliptic column from the floor that reaches 5 mm
-            // into the slab's underside, so the two pieces overlap.
-            var hole = Extrude(Ellipse(0, d * 0.40, w * 0.13, d * 0.13, 0), topZ - basinH + 0.005);
-            var list = new List<Solid> { top, hole };
+            // A solid elliptic column from the floor that reaches 5 mm into the slab's underside,
+            // so the two pieces overlap.
+            var pedestal = Extrude(Ellipse(0, d * 0.40, w * 0.13, d * 0.13, 0), topZ - basinH + 0.005);
+            var list = new List<Solid> { top, pedestal };
             // The faucet stands at 12% of the depth, rises from the slab top to the full height h,
             // and reaches forward to 30% of the depth.
             list.AddRange(Faucet(d * 0.12, topZ, h, d * 0.30));
@@ -90,7 +90,7 @@ namespace Qualeza.RevitAddin
             var bowl = Extrude(Egg(oblateA, oblateY, d, bowlH * 0.5), bowlH * 0.5);
             // A narrower egg from the floor up to 5 mm past the bowl's underside gives the
             // pedestal, overlapping the bowl.
-            var basin = Extrude(Egg(oblateA * 0.62, oblateY, d - 0.08, 0), bowlH * 0.5 + 0.005);
+            var pedestal = Extrude(Egg(oblateA * 0.62, oblateY, d - 0.08, 0), bowlH * 0.5 + 0.005);
             // lòng bát: khoét phần trên của bát bằng phép trừ một hình trứng nhỏ hơn, chừa lại thành dày rimW.
             double rimW = 0.035;
             double cutH = Math.Min(0.20, bowlH * 0.45);
@@ -98,7 +98,7 @@ namespace Qualeza.RevitAddin
             // 0.41, 0.01 above the rim, and stays rimW inside the bowl at the sides and front.
             var cut = Extrude(Egg(oblateA - rimW, bowlD + 0.03, d - rimW, bowlH - cutH), cutH + 0.01);
             bowl = BooleanOperationsUtils.ExecuteBooleanOperation(bowl, cut, BooleanOperationsType.Difference);
-            return new List<Solid> { box, bowl, basin };
+            return new List<Solid> { box, bowl, pedestal };
         }
 
         /// chậu bếp: hai hoặc một chậu kề thân tủ, nhô lên trên mặt bàn cao nhất.
