@@ -349,8 +349,8 @@ namespace Qualeza.RevitAddin
             // Elements never tagged return an invalid entity and are skipped; an empty uid is
             // ignored, and when two elements carry the same uid the one scanned later wins.
             var ent = el.GetEntity(_schema);
-            if (ent is not { } valid || !valid.IsValid()) return;
-            var uid = valid.Get<string>(FieldQualezaId);
+            if (ent == null || !ent.IsValid()) return;
+            var uid = ent.Get<string>(FieldQualezaId);
             if (!string.IsNullOrEmpty(uid)) _existingByUid[uid] = el.Id;
         }
 
